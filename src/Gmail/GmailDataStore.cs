@@ -45,13 +45,13 @@ namespace CB_Email_Ext.Gmail
 
         public Task StoreAsync<T>(string key, T value)
         {
-            const string AccessTokenKeyName = "AccessToken";
+            const string AccessTokenKeyName = "access_token";
 
             string json = JsonConvert.SerializeObject(value);
             var info = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
             // The file is named by the account address looked up from the access token, not by
             // key. So GetAsync finds it only when asked with that address. The value must
-            // serialize to a flat string map with an AccessToken entry.
+            // serialize to a flat string map with an access_token entry.
             string userName = GetEmail(info[AccessTokenKeyName]);
 
             SaveUserInfo(userName, json);
