@@ -1,24 +1,130 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace CB_Email_Ext.Tests
 {
-    public class ProgramTests : IDisposable
+    /// <summary>
+    /// Starts the stand-in for Google's sign-in servers on a free port, and ends it.
+    /// </summary>
+    public sealed class SignInServer : IDisposable
     {
-        private readonly string infoFile = TempFile();
+        public readonly string Proxy;
+        public readonly string CaFile = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.pem");
+        private readonly Process stub;
+
+        public SignInServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            Proxy = $"http://127.0.0.1:{port}";
+            stub = Process.Start("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "GoogleSignIn.dll"), port.ToString(), CaFile });
+
+            while (!File.Exists(CaFile) && !stub.HasExited)
+            {
+                Thread.Sleep(100);
+            }
+        }
 
         public void Dispose()
         {
+            stub.Kill();
+            File.Delete(CaFile);
+        }
+    }
+
+    public class ProgramTests : IClassFixture<SignInServer>, IDisposable
+    {
+        private readonly SignInServer server;
+        private readonly string address = $"{Guid.NewGuid():N}@example.com";
+        private readonly string infoFile = TempFile();
+
+        public ProgramTests(SignInServer server)
+        {
+            this.server = server;
+        }
+
+        public void Dispose()
+        {
+            File.Delete(TokenFile);
             File.Delete(infoFile);
         }
+
+        private string TokenFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            @"DorreNia\Express\ExportConnectors", "Gmail", "Tokens", $"User_{address}.CBTokens");
 
         [Fact]
         public void RequestNotTakenEndsWithOneAndNoInfoFile()
         {
-            Assert.Equal(1, Run(TempFile()));
-            Assert.Equal(1, Run(Request("Method=GetGmailAccessInfo", "Version=2", "UserName=job", "InfoFileName=" + infoFile)));
-            Assert.Equal(1, Run(Request("Method=GetGmailAccessInfo", "Version=1", "UserName=job")));
+            // The person at the browser would sign in, so only the request's check stands between.
+            Assert.Equal(1, Run(TempFile(), address));
+            Assert.Equal(1, Run(Request("Method=GetGmailAccessInfo", "Version=2", "UserName=job", "InfoFileName=" + infoFile), address));
+            Assert.Equal(1, Run(Request("Method=GetGmailAccessInfo", "Version=1", "UserName=job"), address));
             Assert.False(File.Exists(infoFile));
+        }
+
+        [Fact]
+        public void SignInWritesInfoFileAndKeepsTokenUnderAddress()
+        {
+            string token = SignIn();
+
+            string response = Convert.ToBase64String(Encoding.ASCII.GetBytes($"user={address}\u0001auth=Bearer {token}\u0001\u0001"));
+            Assert.Equal(new[] { token, address, response }, File.ReadAllLines(infoFile));
+            Assert.Equal(token, StoredToken()["access_token"].ToString());
+        }
+
+        [Fact]
+        public void StoredTokenIsUsedWithoutSignIn()
+        {
+            string token = SignIn();
+
+            Assert.Equal(0, Run(Request(address), null));
+            Assert.Equal(token, File.ReadAllLines(infoFile)[0]);
+        }
+
+        [Fact]
+        public void StaleTokenIsRefreshedAndStored()
+        {
+            string token = SignIn();
+            JsonNode stored = StoredToken();
+            stored["Issued"] = DateTime.Now.AddDays(-1);
+            stored["IssuedUtc"] = DateTime.UtcNow.AddDays(-1);
+            File.WriteAllText(TokenFile, stored.ToJsonString());
+
+            Assert.Equal(0, Run(Request(address), null));
+            string refreshed = File.ReadAllLines(infoFile)[0];
+            Assert.NotEqual(token, refreshed);
+            Assert.Equal(refreshed, StoredToken()["access_token"].ToString());
+        }
+
+        [Fact]
+        public void DeclinedSignInEndsWithOne()
+        {
+            Assert.Equal(1, Run(Request(address), null));
+            Assert.False(File.Exists(infoFile));
+        }
+
+        // Signs in as this test's address under a job's name, and gives the access token.
+        private string SignIn()
+        {
+            Assert.Equal(0, Run(Request("Monthly report"), address));
+            return File.ReadAllLines(infoFile)[0];
+        }
+
+        private JsonNode StoredToken()
+        {
+            return JsonNode.Parse(File.ReadAllText(TokenFile));
+        }
+
+        private string Request(string userName)
+        {
+            return Request("Method=GetGmailAccessInfo", "Version=1", "UserName=" + userName, "InfoFileName=" + infoFile);
         }
 
         private static string Request(params string[] lines)
@@ -34,10 +140,20 @@ namespace CB_Email_Ext.Tests
         }
 
         // Runs the program as its host does, with the request file's path as the rest of the
-        // command line.
-        private int Run(string requestFile)
+        // command line, against the stand-ins; the person at the browser signs in as signInAs.
+        private int Run(string requestFile, string signInAs)
         {
+            string root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            }
+
             var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "CB_Email_Ext.dll"), requestFile } };
+            start.Environment["PATH"] = Path.Combine(root, "stubs", "bin") + ":" + start.Environment["PATH"];
+            start.Environment["HTTPS_PROXY"] = server.Proxy;
+            start.Environment["SSL_CERT_FILE"] = server.CaFile;
+            start.Environment["SIGN_IN_AS"] = signInAs;
 
             using var program = Process.Start(start);
             Assert.True(program.WaitForExit(60000));
