@@ -84,12 +84,9 @@ while (true)
     switch (request)
     {
         case "GET /o/oauth2/v2/auth":
-            var state = Uri.EscapeDataString(query.GetValueOrDefault("state", ""));
-            if (!query.TryGetValue("login_hint", out var email))
-            {
-                return ("302 Found", $"{query["redirect_uri"]}?error=access_denied&state={state}", null);
-            }
-            return ("302 Found", $"{query["redirect_uri"]}?code={Make(email, query["scope"])}&state={state}", null);
+            // With a login_hint the person signs in as that address; without one they declined.
+            var answer = query.TryGetValue("login_hint", out var email) ? "code=" + Make(email, query["scope"]) : "error=access_denied";
+            return ("302 Found", $"{query["redirect_uri"]}?{answer}&state={Uri.EscapeDataString(query.GetValueOrDefault("state", ""))}", null);
 
         case "POST /token":
             var grantType = form.GetValueOrDefault("grant_type");

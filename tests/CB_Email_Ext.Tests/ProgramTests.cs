@@ -13,6 +13,7 @@ namespace CB_Email_Ext.Tests
     public sealed class SignInServer : IDisposable
     {
         public readonly string Proxy;
+        public readonly string BrowserFolder;
         public readonly string CaFile = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.pem");
         private readonly Process stub;
 
@@ -24,6 +25,12 @@ namespace CB_Email_Ext.Tests
             probe.Stop();
 
             Proxy = $"http://127.0.0.1:{port}";
+            string root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            }
+            BrowserFolder = Path.Combine(root, "stubs", "bin");
             stub = Process.Start("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "GoogleSignIn.dll"), port.ToString(), CaFile });
 
             while (!File.Exists(CaFile) && !stub.HasExited)
@@ -44,6 +51,7 @@ namespace CB_Email_Ext.Tests
         private readonly SignInServer server;
         private readonly string address = $"{Guid.NewGuid():N}@example.com";
         private readonly string infoFile = TempFile();
+        private readonly string requestFile = TempFile();
 
         public ProgramTests(SignInServer server)
         {
@@ -54,6 +62,7 @@ namespace CB_Email_Ext.Tests
         {
             File.Delete(TokenFile);
             File.Delete(infoFile);
+            File.Delete(requestFile);
         }
 
         private string TokenFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
@@ -127,11 +136,10 @@ namespace CB_Email_Ext.Tests
             return Request("Method=GetGmailAccessInfo", "Version=1", "UserName=" + userName, "InfoFileName=" + infoFile);
         }
 
-        private static string Request(params string[] lines)
+        private string Request(params string[] lines)
         {
-            string file = TempFile();
-            File.WriteAllLines(file, lines);
-            return file;
+            File.WriteAllLines(requestFile, lines);
+            return requestFile;
         }
 
         private static string TempFile()
@@ -143,14 +151,8 @@ namespace CB_Email_Ext.Tests
         // command line, against the stand-ins; the person at the browser signs in as signInAs.
         private int Run(string requestFile, string signInAs)
         {
-            string root = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            }
-
             var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "CB_Email_Ext.dll"), requestFile } };
-            start.Environment["PATH"] = Path.Combine(root, "stubs", "bin") + ":" + start.Environment["PATH"];
+            start.Environment["PATH"] = server.BrowserFolder + ":" + start.Environment["PATH"];
             start.Environment["HTTPS_PROXY"] = server.Proxy;
             start.Environment["SSL_CERT_FILE"] = server.CaFile;
             start.Environment["SIGN_IN_AS"] = signInAs;
