@@ -93,7 +93,26 @@ namespace CB_Email_Ext.Gmail
 
         private void SaveUserInfo(string userName, string json)
         {
-            File.WriteAllText(TokensFile(userName), json, Encoding.UTF8);
+            // Every user of the machine shares the tokens folder, so only the file's owner may read
+            // or write it: a new file is made so, and one stored before is set so when it is written.
+            const UnixFileMode OwnerOnly = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+            var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+
+            if (!OperatingSystem.IsWindows())
+            {
+                options.UnixCreateMode = OwnerOnly;
+            }
+
+            using (var stream = new FileStream(TokensFile(userName), options))
+            using (var writer = new StreamWriter(stream, Encoding.UTF8))
+            {
+                if (!OperatingSystem.IsWindows())
+                {
+                    File.SetUnixFileMode(stream.SafeFileHandle, OwnerOnly);
+                }
+
+                writer.Write(json);
+            }
         }
 
         private string TokensFile(string userName)

@@ -48,6 +48,7 @@ namespace CB_Email_Ext.Tests
 
     public class ProgramTests : IClassFixture<SignInServer>, IDisposable
     {
+        private const UnixFileMode OwnerOnly = UnixFileMode.UserRead | UnixFileMode.UserWrite;
         private readonly SignInServer server;
         private readonly string address = $"{Guid.NewGuid():N}@example.com";
         private readonly string infoFile = TempFile();
@@ -86,6 +87,7 @@ namespace CB_Email_Ext.Tests
             string response = Convert.ToBase64String(Encoding.ASCII.GetBytes($"user={address}\u0001auth=Bearer {token}\u0001\u0001"));
             Assert.Equal(new[] { token, address, response }, File.ReadAllLines(infoFile));
             Assert.Equal(token, StoredToken()["access_token"].ToString());
+            Assert.Equal(OwnerOnly, File.GetUnixFileMode(TokenFile));
         }
 
         [Fact]
@@ -105,11 +107,14 @@ namespace CB_Email_Ext.Tests
             stored["Issued"] = DateTime.Now.AddDays(-1);
             stored["IssuedUtc"] = DateTime.UtcNow.AddDays(-1);
             File.WriteAllText(TokenFile, stored.ToJsonString());
+            // As a token stored before the file was kept to its owner.
+            File.SetUnixFileMode(TokenFile, OwnerOnly | UnixFileMode.GroupRead | UnixFileMode.OtherRead);
 
             Assert.Equal(0, Run(Request(address), null));
             string refreshed = File.ReadAllLines(infoFile)[0];
             Assert.NotEqual(token, refreshed);
             Assert.Equal(refreshed, StoredToken()["access_token"].ToString());
+            Assert.Equal(OwnerOnly, File.GetUnixFileMode(TokenFile));
         }
 
         [Fact]
