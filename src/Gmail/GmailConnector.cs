@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Text;
 using System.Threading;
 using Google;
@@ -7,8 +6,6 @@ using Google.Apis.Auth.OAuth2;
 using Google.Apis.Oauth2.v2;
 using Google.Apis.Util;
 using Google.Apis.Util.Store;
-using Newtonsoft.Json;
-using IOPath = System.IO.Path;
 
 namespace CB_Email_Ext.Gmail
 {
