@@ -94,9 +94,8 @@ namespace CB_Email_Ext.Gmail
 
             string response = $"user={email}{Ctrl_A}auth=Bearer {accessToken}{Ctrl_A}{Ctrl_A}";
             byte[] responseBuffer = Encoding.ASCII.GetBytes(response);
-            string base64Response = Convert.ToBase64String(responseBuffer);
 
-            return base64Response;
+            return Convert.ToBase64String(responseBuffer);
         }
     }
 }

@@ -126,9 +126,8 @@ namespace CB_Email_Ext.Gmail
             // Each invalid path character becomes "&#x", its hex code and ";". For example, "a|b"
             // gives "User_a&#x7c;b.CBTokens".
             string safeUser = IOPath.GetInvalidPathChars().Aggregate(userName, (current, ch) => current.Replace(ch.ToString(), string.Format("&#x{0:x2};", (int)ch)));
-            string file = IOPath.Combine(tokensFolder, $@"User_{safeUser}.CBTokens");
 
-            return file;
+            return IOPath.Combine(tokensFolder, $@"User_{safeUser}.CBTokens");
         }
     }
 }
